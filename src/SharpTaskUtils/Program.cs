@@ -46,6 +46,10 @@ namespace SharpTaskUtils
                         // The SOAPAction header and the text/xml content type go with the body in
                         // stop.xml and need to change together with it.
                         request.Headers.Add("SOAPAction", "Configure");
+                        // Unbuffered, the body goes out as it is written, so a server that can't be
+                        // reached fails GetRequestStream and the result stays false.
+                        request.AllowWriteStreamBuffering = false;
+                        request.SendChunked = true;
 
                         {
                             StreamWriter streamWriter = new StreamWriter(request.GetRequestStream(), Encoding.UTF8);
