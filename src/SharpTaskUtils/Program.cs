@@ -69,8 +69,9 @@ namespace SharpTaskUtils
 
                             Console.WriteLine("Reading answer...");
 
+                            using (WebResponse response = request.GetResponse())
                             {
-                                StreamReader streamReader = new StreamReader(request.GetResponse().GetResponseStream());
+                                StreamReader streamReader = new StreamReader(response.GetResponseStream());
                                 Console.WriteLine(streamReader.ReadToEnd());
                                 streamReader.Close();
                             }
@@ -113,9 +114,9 @@ namespace SharpTaskUtils
                         }
                     }
 
-                    // The directory is passed as the path prefix, so only AppGuard instances
-                    // started from the same folder are stopped.
-                    TaskUtils.Taskkill("AppGuard", 5000, true, path);
+                    // The directory and a separator are passed as the path prefix, so only AppGuard
+                    // instances started from this folder or one below it are stopped.
+                    TaskUtils.Taskkill("AppGuard", 5000, true, path + Path.DirectorySeparatorChar);
 
                     Console.WriteLine("Waiting for " + processName + " to exit...");
 

@@ -108,8 +108,8 @@ namespace SharpTaskUtils.Tests
 
         [Theory]
         [InlineData("4", "msg=0x12 wParam=0x1 ")]
-        [InlineData("5", "msg=0x112 wParam=0x401 ")]
-        [InlineData("6", "msg=0x112 wParam=0x10 ")]
+        [InlineData("5", "msg=0x111 wParam=0x401 ")]
+        [InlineData("6", "msg=0x10 wParam=0x0 ")]
         public void PostsMessageToMatchingProcess(String action, String message)
         {
             using (SleepCopy copy = new SleepCopy())

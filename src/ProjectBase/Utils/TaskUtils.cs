@@ -45,7 +45,7 @@ namespace ProjectBase.Utils
         public static extern IntPtr SendMessage(IntPtr hWnd, uint msg, int wParam, int lParam);
 
         public const Int32 WM_QUIT = 0x0012;
-        public const Int32 WM_COMMAND = 0x112;
+        public const Int32 WM_COMMAND = 0x0111;
         public const Int32 WM_CLOSE = 0x10;
         public const Int32 WM_USER = 0x0400;
         public const Int32 WM_CUSTOM_CLOSE = WM_USER + 1;
@@ -54,11 +54,18 @@ namespace ProjectBase.Utils
         /// <summary>
         /// An empty prefix matches any process with the name. Otherwise the full executable path
         /// must start with the prefix, compared case-insensitively. Processes that have already
-        /// exited are excluded.
+        /// exited, or whose executable can't be read, are excluded.
         /// </summary>
         public static bool ProcessMatch(Process pr, String fileNameMustStartsWith)
         {
-            return (String.IsNullOrEmpty(fileNameMustStartsWith) || pr.MainModule.FileName.ToLower().StartsWith(fileNameMustStartsWith.ToLower())) && !pr.HasExited;
+            try
+            {
+                return (String.IsNullOrEmpty(fileNameMustStartsWith) || pr.MainModule.FileName.ToLower().StartsWith(fileNameMustStartsWith.ToLower())) && !pr.HasExited;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public static ResultCode IsProcessRunning(String processName, String fileNameMustStartsWith)
@@ -140,7 +147,7 @@ namespace ProjectBase.Utils
             {
                 if (ProcessMatch(process, fileNameMustStartsWith))
                 {
-                    TaskUtils.PostMessage(process.MainWindowHandle, TaskUtils.WM_COMMAND, TaskUtils.WM_CLOSE, 0);
+                    TaskUtils.PostMessage(process.MainWindowHandle, TaskUtils.WM_CLOSE, 0, 0);
                 }
             }
 
