@@ -34,49 +34,43 @@ namespace SharpTaskUtils
                 }
 
                 Console.WriteLine("Sending SOAP request...");
+                // The host, port and path are fixed, so the request only ever reaches a server
+                // on this machine.
+                Uri address = new Uri("http://localhost:9005/Services/AdvISE/ConfigServer");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.CreateDefault(address);
+                request.ContentType = "text/xml; charset=utf-8";
+                request.Method = "POST";
+                request.Accept = "text/xml";
+                // The SOAPAction header and the text/xml content type go with the body in
+                // stop.xml and need to change together with it.
+                request.Headers.Add("SOAPAction", "Configure");
+                // Unbuffered, the body goes out as it is written, so a server that can't be
+                // reached fails GetRequestStream and the result stays false.
+                request.AllowWriteStreamBuffering = false;
+                request.SendChunked = true;
+
+                StreamWriter streamWriter = new StreamWriter(request.GetRequestStream(), Encoding.UTF8);
+                streamWriter.Write(httpMsg);
+                streamWriter.Flush();
+                // Closing the writer ends the request body, and it has to be closed
+                // before GetResponse is called.
+                streamWriter.Close();
+
+                request.Timeout = 10000;
+
+                Console.WriteLine("Request sent.");
+
+                // The result is set before the reply is read, so a timeout or error
+                // while reading still counts as sent.
+                result = true;
+
+                Console.WriteLine("Reading answer...");
+
+                using (WebResponse response = request.GetResponse())
                 {
-                    // The host, port and path are fixed, so the request only ever reaches a server
-                    // on this machine.
-                    Uri address = new Uri("http://localhost:9005/Services/AdvISE/ConfigServer");
-                    {
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.CreateDefault(address);
-                        request.ContentType = "text/xml; charset=utf-8";
-                        request.Method = "POST";
-                        request.Accept = "text/xml";
-                        // The SOAPAction header and the text/xml content type go with the body in
-                        // stop.xml and need to change together with it.
-                        request.Headers.Add("SOAPAction", "Configure");
-                        // Unbuffered, the body goes out as it is written, so a server that can't be
-                        // reached fails GetRequestStream and the result stays false.
-                        request.AllowWriteStreamBuffering = false;
-                        request.SendChunked = true;
-
-                        {
-                            StreamWriter streamWriter = new StreamWriter(request.GetRequestStream(), Encoding.UTF8);
-                            streamWriter.Write(httpMsg);
-                            streamWriter.Flush();
-                            // Closing the writer ends the request body, and it has to be closed
-                            // before GetResponse is called.
-                            streamWriter.Close();
-
-                            request.Timeout = 10000;
-
-                            Console.WriteLine("Request sent.");
-
-                            // The result is set before the reply is read, so a timeout or error
-                            // while reading still counts as sent.
-                            result = true;
-
-                            Console.WriteLine("Reading answer...");
-
-                            using (WebResponse response = request.GetResponse())
-                            {
-                                StreamReader streamReader = new StreamReader(response.GetResponseStream());
-                                Console.WriteLine(streamReader.ReadToEnd());
-                                streamReader.Close();
-                            }
-                        }
-                    }
+                    StreamReader streamReader = new StreamReader(response.GetResponseStream());
+                    Console.WriteLine(streamReader.ReadToEnd());
+                    streamReader.Close();
                 }
             }
             catch (Exception ex)
